@@ -1,4 +1,4 @@
-// Stand-in for the client library that the program was written against: the response models and
+// Stand-in for the client library that the program was written against:
 // the response models, the UI interface and the local providers that Program hands to its context.
 using Obvino.Common.Crypto;
 using Obvino.Common.Http;
