@@ -61,7 +61,7 @@ public sealed class JobTests : IDisposable
         File.WriteAllText(file, $"""
             Title: {title}
             ProcessFile: sh
-            ProcessArguments: -c printenv>{folder}/env.txt
+            ProcessArguments: -c "sleep 21; printenv > {folder}/env.txt" [launcher]
             Environment:
               - Name: PLAIN
                 Value: visible
@@ -129,6 +129,16 @@ public sealed class JobTests : IDisposable
         Assert.Contains("PLAIN=visible\n", environment);
         Assert.Contains("SECRET=typed-secret\n", environment);
         Assert.Contains("FROM_FILE=read-from-file\n", environment);
+    }
+
+    [Fact]
+    public async Task ExecuteBashTakesMoreOutputThanAPipeHoldsAndShowsErrorTextAsItIs()
+    {
+        Task<int> task = context.ExecuteBash("yes '[x]' | head -c 100000; echo '[failed]' >&2", new());
+
+        Assert.Equal(0, await task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Contains("[failed]", console.Output);
+        Assert.Equal(100000 / 4, Regex.Matches(console.Output, @"\[x\]").Count);
     }
 
     [Theory]

@@ -50,7 +50,7 @@ public class QrsCliContext : ClientContext
 
     public void WriteError(string message)
     {
-        AnsiConsole.MarkupLine($"[red]ERROR[/] - {message}");
+        AnsiConsole.MarkupLine($"[red]ERROR[/] - {message.EscapeMarkup()}");
     }
 
     public void WriteInfo(string message)
@@ -125,9 +125,6 @@ public class QrsCliContext : ClientContext
     {
         var tcs = new TaskCompletionSource<int>();
 
-        // Escape any double quotes
-        processArguments = processArguments.Replace("\"", "\\\"");
-
         var process = new Process
         {
             StartInfo = new ProcessStartInfo
@@ -161,7 +158,7 @@ public class QrsCliContext : ClientContext
 
         try
         {
-            WriteHeader($"Executing: [blue]{process.StartInfo.FileName} {process.StartInfo.Arguments}[/]");
+            WriteHeader($"Executing: [blue]{$"{process.StartInfo.FileName} {process.StartInfo.Arguments}".EscapeMarkup()}[/]");
             process.Start();
         }
         catch (Exception ex)
@@ -180,9 +177,6 @@ public class QrsCliContext : ClientContext
     public Task<int> ExecuteCmd(string cmd, Dictionary<string, string> envars)
     {
         var tcs = new TaskCompletionSource<int>();
-
-        // Escape any double quotes
-        cmd = cmd.Replace("\"", "\\\"");
 
         var process = new Process
         {
@@ -216,7 +210,7 @@ public class QrsCliContext : ClientContext
 
         try
         {
-            WriteHeader($"Executing: [blue]{process.StartInfo.FileName} {process.StartInfo.Arguments}[/]");
+            WriteHeader($"Executing: [blue]{$"{process.StartInfo.FileName} {process.StartInfo.Arguments}".EscapeMarkup()}[/]");
             process.Start();
         }
         catch (Exception ex)
@@ -230,8 +224,8 @@ public class QrsCliContext : ClientContext
 
 
     /// <summary>
-    /// Runs the command under bash -c with output captured; both streams are read only after the
-    /// process has exited.
+    /// Runs the command under bash -c with output captured; both streams are read while the process
+    /// runs and written once it has exited.
     /// </summary>
     public Task<int> ExecuteBash(string cmd, Dictionary<string, string> envars)
     {
@@ -256,15 +250,14 @@ public class QrsCliContext : ClientContext
 
         foreach (var envar in envars)
         {
-            // Add throws when a name already exists in the inherited environment, unlike the
-            // indexer used in Execute and ExecuteCmd.
-            process.StartInfo.EnvironmentVariables.Add(envar.Key, envar.Value);
+            process.StartInfo.EnvironmentVariables[envar.Key] = envar.Value;
         }
 
+        Task<string> stdErrorTask = null, stdOutputTask = null;
         process.Exited += (sender, args) =>
         {
-            string stdError = process.StandardError.ReadToEnd();
-            string stdOutput = process.StandardOutput.ReadToEnd();
+            string stdError = stdErrorTask.Result;
+            string stdOutput = stdOutputTask.Result;
 
             if (!string.IsNullOrWhiteSpace(stdError))
             {
@@ -290,6 +283,8 @@ public class QrsCliContext : ClientContext
         try
         {
             process.Start();
+            stdErrorTask = process.StandardError.ReadToEndAsync();
+            stdOutputTask = process.StandardOutput.ReadToEndAsync();
         }
         catch (Exception ex)
         {
@@ -361,7 +356,7 @@ public class QrsCliContext : ClientContext
             }
             else
             {
-                AnsiConsole.MarkupLine($"Value for [green]{item.Name}[/]: {item.Value}");
+                AnsiConsole.MarkupLine($"Value for [green]{item.Name}[/]: {item.Value.EscapeMarkup()}");
                 item.EncryptedValue = null;
             }
         }
@@ -375,6 +370,11 @@ public class QrsCliContext : ClientContext
 
         // Get tunnel client.
         HttpResponseModel<StringResponse> connectResponse = await this.InitFromConfigAsync();
+        if (connectResponse.IsError())
+        {
+            WriteError(connectResponse.Message);
+            return 1;
+        }
 
         WriteHeader("[red]Scan below QR code with QRS app[/]");
         ResponseModel wrapResponse = await this.WrapNewPayload(CommandKeyWrapper);
@@ -413,6 +413,11 @@ public class QrsCliContext : ClientContext
 
         // Get tunnel client.
         HttpResponseModel<StringResponse> connectResponse = await this.InitFromConfigAsync();
+        if (connectResponse.IsError())
+        {
+            WriteError(connectResponse.Message);
+            return 1;
+        }
 
         WriteHeader("[red]Scan below QR code with QRS app[/]");
         ResponseModel responseModel = await this.UnwrapPayload(CommandKeyWrapper);
@@ -443,11 +448,10 @@ public class QrsCliContext : ClientContext
 
         // Execute the command
         AnsiConsole.Clear();
-        WriteHeader($"Starting your Process: [blue]{cf.ProcessFile}[/] [green]{cf.ProcessArguments}[/]");
+        WriteHeader($"Starting your Process: [blue]{cf.ProcessFile.EscapeMarkup()}[/] [green]{cf.ProcessArguments.EscapeMarkup()}[/]");
 
-        // WaitAsync only limits how long this call waits: after 20 s it throws TimeoutException,
-        // but the child process keeps running.
-        await Execute(cf.ProcessFile, cf.ProcessArguments, envars).WaitAsync(TimeSpan.FromSeconds(20));
+        // Waits for as long as the process runs.
+        await Execute(cf.ProcessFile, cf.ProcessArguments, envars);
 
         WriteHeader($"[green]SUCCESS[/] - [blue]run[/] command on [blue]{ymlFile}[/] has been executed");
         return 0;
